@@ -213,7 +213,7 @@ class HomeForm : Form
   /// share folder itself is rejected too. Example: base C:\Share and chosen C:\Share\x\y send
   /// "x/y".
   /// </summary>
-  void Exclude(){var s=Selected(shares);if(s==null)return;using(var f=new FolderBrowserDialog{Description="Выберите скрываемую подпапку",SelectedPath=S(s,"path")}){ if(f.ShowDialog()==DialogResult.OK){ string basePath=Path.GetFullPath(S(s,"path")).TrimEnd('\\')+"\\",chosen=Path.GetFullPath(f.SelectedPath); if(!chosen.StartsWith(basePath,StringComparison.OrdinalIgnoreCase)){MessageBox.Show("Выберите вложенную папку внутри открытой.");return;}string rel=chosen.Substring(basePath.Length).Replace('\\','/'); Run(async()=>{await Api("share_exclude",Args("id",S(s,"id"),"path",rel));}); } }}
+  void Exclude(){var s=Selected(shares);if(s==null)return;using(var f=new FolderBrowserDialog{Description="Выберите скрываемую подпапку",SelectedPath=S(s,"path")}){ if(f.ShowDialog()==DialogResult.OK){ string basePath=Path.GetFullPath(S(s,"path")).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,chosen=Path.GetFullPath(f.SelectedPath); if(!chosen.StartsWith(basePath,StringComparison.OrdinalIgnoreCase)){MessageBox.Show("Выберите вложенную папку внутри открытой.");return;}string rel=chosen.Substring(basePath.Length).Replace(Path.DirectorySeparatorChar,'/'); Run(async()=>{await Api("share_exclude",Args("id",S(s,"id"),"path",rel));}); } }}
   /// <summary>
   /// Only file rows inside a share can be downloaded; folders and share rows are ignored. The
   /// destination path is chosen here and passed to the backend, which writes the file and reports
@@ -238,7 +238,7 @@ class HomeForm : Form
   public async Task Smoke(string path)
   {
     // Smoke runs use a fresh data folder next to the output file, so no saved identity is reused.
-    qaData=Path.Combine(Path.GetDirectoryName(path),"home-session-"+Guid.NewGuid().ToString("N"));
+    qaData=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)),"home-session-"+Guid.NewGuid().ToString("N"));
     await StartBackend();
     if(endpoint==null)throw new Exception("Backend failed");
     var state=await Api("state",null);
