@@ -20,6 +20,6 @@ namespace Orbit
     }
     int DaysLeft{ get{ return (int)Math.Ceiling(first.AddDays(TrialDays).Subtract(DateTime.UtcNow).TotalDays); } }
     public bool EnsureAllowed(){ if(DaysLeft>0)return true; MessageBox.Show("Срок действия тестовой версии закончился.","Maestro Home"); return false; }
-    public void Attach(Form form){ form.Text+=" · тестовая версия: осталось дней: "+Math.Max(0,DaysLeft); }
+    public void Attach(Form form){ form.Text+=" · тестовая версия, осталось дней: "+Math.Max(0,DaysLeft); }
   }
 }
