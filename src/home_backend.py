@@ -18,8 +18,6 @@ def save():
     os.replace(STATE + '.tmp', STATE)
 def group(): return st['group']
 def owner(): return bool(group()) and group()['owner'] == ME
-def need_owner(what):
-  if not owner(): raise Fail(what + ' может только владелец группы')
 def status():
   g = group()
   return 'нет группы' if not g else 'владелец группы' if owner() else 'участник группы' if g['approved'] else 'ожидает разрешения владельца'
@@ -168,7 +166,7 @@ def api(op, a):
     with lock: st['group'] = None; save()
     return None
   if op in ('approve', 'revoke'):
-    need_owner('Разрешать и исключать')
+    if not owner(): raise Fail('Разрешать и исключать может только владелец группы')
     with lock:
       p = g['pending'].pop(a['id'], None)
       if op == 'approve' and p: g['members'][a['id']] = p
