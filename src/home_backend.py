@@ -18,6 +18,7 @@ def save():
     os.replace(STATE + '.tmp', STATE)
 def group(): return st['group']
 def owner(): return bool(group()) and group()['owner'] == ME
+def online(i): return i == ME or time.time() - seen.get(i, 0) < ONLINE
 def status():
   g = group()
   return 'нет группы' if not g else 'владелец группы' if owner() else 'участник группы' if g['approved'] else 'ожидает разрешения владельца'
@@ -80,7 +81,7 @@ def handle(pid, msg, address):
       if not owner() or pid not in g['members'] and pid not in g['pending']: return {'gone': True}
       if pid in g['pending']: return {}
       seen[pid] = time.time(); g['members'][pid].update(address=address or g['members'][pid]['address'], port=msg['port'])
-      return {'members': {i: dict(m, online=i == ME or time.time() - seen.get(i, 0) < ONLINE) for i, m in g['members'].items()}}
+      return {'members': {i: dict(m, online=online(i)) for i, m in g['members'].items()}}
     if op == 'leave':
       if owner(): g['members'].pop(pid, None); g['pending'].pop(pid, None); save()
       return None
@@ -129,7 +130,7 @@ def api(op, a):
     with lock:
       ms = g['members'].items() if g and g['approved'] else []
       return {'name': NAME, 'status': status(), 'id': ME, 'discovered': discovered,
-              'members': [{'id': i, 'name': m['name'], 'online': i == ME or time.time() - seen.get(i, 0) < ONLINE, 'local_block': i in st['blocks']} for i, m in ms],
+              'members': [{'id': i, 'name': m['name'], 'online': online(i), 'local_block': i in st['blocks']} for i, m in ms],
               'pending': [{'id': i, 'name': p['name']} for i, p in g['pending'].items()] if owner() else [],
               'shares': [{'id': s['id'], 'path': s['path'], 'write': s['write']} for s in st['shares']]}
   if op == 'create':
