@@ -12,10 +12,12 @@ class Fail(Exception): pass
 def b64(b): return base64.b64encode(b).decode()
 def unb64(s): return base64.b64decode(s)
 
+def write_whole(d, path):
+  # A temporary name, then a rename: a reader never sees half a file.
+  with open(path + '.tmp', 'w') as f: json.dump(d, f)
+  os.replace(path + '.tmp', path)
 def save():
-  with lock:
-    with open(STATE + '.tmp', 'w') as f: json.dump(st, f)
-    os.replace(STATE + '.tmp', STATE)
+  with lock: write_whole(st, STATE)
 def group(): return st['group']
 def owner(): return bool(group()) and group()['owner'] == ME
 def online(i): return i == ME or time.time() - seen.get(i, 0) < ONLINE
@@ -251,9 +253,6 @@ def alive(pid):
     r = k.WaitForSingleObject(h, 0); k.CloseHandle(h); return r == 258
   try: os.kill(pid, 0); return True
   except OSError: return False
-def ready(d, path):
-  with open(path + '.tmp', 'w') as f: json.dump(d, f)
-  os.replace(path + '.tmp', path)
 
 def main():
   global STATE, st, KEY, ME, TOKEN
@@ -265,7 +264,7 @@ def main():
     else:
       KEY = nacl.public.PrivateKey.generate()
       with open(ident, 'wb') as f: f.write(win32crypt.CryptProtectData(bytes(KEY), 'Maestro Home', None, None, None, 0))
-  except Exception: ready({'error': 'identity'}, a.ready); return
+  except Exception: write_whole({'error': 'identity'}, a.ready); return
   try:
     ME = bytes(KEY.public_key).hex()
     st = {'port': 0, 'group': None, 'shares': [], 'blocks': []}
@@ -275,8 +274,8 @@ def main():
     st['port'] = server(('', st['port']), lambda h, body: on_peer(body, h.client_address[0])).server_address[1]; save()
     port = server(('127.0.0.1', 0), serve_api).server_address[1]
     for f in (poll, relay_loop, discovery): threading.Thread(target=f, daemon=True).start()
-  except Exception as e: ready({'error': 'start', 'message': 'Сетевой модуль не запущен: %s' % e}, a.ready); return
-  ready({'port': port}, a.ready)
+  except Exception as e: write_whole({'error': 'start', 'message': 'Сетевой модуль не запущен: %s' % e}, a.ready); return
+  write_whole({'port': port}, a.ready)
   os.dup2(os.open(os.devnull, os.O_WRONLY), 2); sys.stderr = open(os.devnull, 'w')
   while alive(a.parent): time.sleep(1)
 
