@@ -179,7 +179,7 @@ class HomeForm : Form
   {
     // Selection survives a rebuild by matching the "id" of the previously selected entry.
     var sel=Selected(list);string id=sel==null?"":S(sel,"id");list.BeginUpdate();list.Items.Clear();
-    foreach(var d in entries){ var item=new ListViewItem(first(d)){Tag=d};item.SubItems.Add(second(d));list.Items.Add(item);if(S(d,"id")==id)item.Selected=true;}
+    foreach(var d in entries){ var item=new ListViewItem(first(d)){Tag=d};item.SubItems.Add(second(d));list.Items.Add(item);if(id!=""&&S(d,"id")==id)item.Selected=true;}
     list.EndUpdate();
   }
   void JoinFound(){ var d=Selected(found);if(d==null)return; Run(async()=>{ if(!license.EnsureAllowed())return; if(MessageBox.Show("Подключиться к «"+S(d,"name")+"»?\nСверьте имя и ключ владельца на его компьютере:\n"+S(d,"id")+"\n\nОбнаружение само по себе не подтверждает подлинность компьютера.","Maestro Home",MessageBoxButtons.YesNo)==DialogResult.Yes)await Api("join",Args("code",S(d,"code"))); }); }

@@ -30,6 +30,18 @@ def until(check, seconds=20):
     time.sleep(0.2)
 def sha(path):
   with open(path, 'rb') as f: return hashlib.sha256(f.read()).hexdigest()
+# The form's own List and Fill, given rows as the backend sends them with nothing selected: prints how many rows end up selected.
+FILL = r'''using System;using System.Linq;using System.Reflection;using System.Collections.Generic;using System.Windows.Forms;using System.Web.Script.Serialization;
+class FillCheck{ static void Main(string[] a){ var t=Assembly.LoadFrom(a[0]).GetType("HomeForm");var f=BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance;
+  var list=(ListView)t.GetMethod("List",f).Invoke(null,new object[]{"",""});var handle=list.Handle;Func<Dictionary<string,object>,string> name=d=>(string)d["name"];
+  var rows=((object[])new JavaScriptSerializer().DeserializeObject(Console.In.ReadToEnd())).Cast<Dictionary<string,object>>();
+  t.GetMethod("Fill",f).Invoke(System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t),new object[]{list,rows,name,name});
+  Console.Write(list.SelectedItems.Count); } }'''
+def selected_after_fill(rows):
+  d = tempfile.mkdtemp()
+  with open(os.path.join(d, 'fill.cs'), 'w') as f: f.write(FILL)
+  subprocess.run(['mcs', '-r:System.Windows.Forms', '-r:System.Web.Extensions', '-out:' + os.path.join(d, 'fill.exe'), os.path.join(d, 'fill.cs')], check=True, capture_output=True)
+  return subprocess.run(['xvfb-run', '-a', 'mono', os.path.join(d, 'fill.exe'), os.path.join(BUILD, 'HomeForm.exe')], input=json.dumps(rows), capture_output=True, text=True, timeout=120, check=True).stdout
 def approved(owner, joiner, code):
   joiner('join', code=code); owner('approve', id=joiner.id)
   until(lambda: (joiner.member(owner) or {}).get('online') and owner.member(joiner)['online'])
@@ -105,7 +117,9 @@ class Files(unittest.TestCase):
 
   def test_shares_and_listing(self):
     self.assertEqual(sorted((s['name'], s['write']) for s in self.remote('shares')), sorted([(os.path.basename(self.ro), False), (os.path.basename(self.rw), True)]))
-    self.assertEqual(self.remote('list', share=self.ro_id, path=''), [{'name': 'sub', 'path': 'sub', 'dir': True, 'size': 0}, {'name': 'big.bin', 'path': 'big.bin', 'dir': False, 'size': 1300000}])
+    listing = self.remote('list', share=self.ro_id, path='')
+    self.assertEqual(listing, [{'name': 'sub', 'path': 'sub', 'dir': True, 'size': 0}, {'name': 'big.bin', 'path': 'big.bin', 'dir': False, 'size': 1300000}])
+    self.assertEqual(selected_after_fill(listing), '0')  # file rows carry no id: none may be selected unasked
     for path in ('hidden', 'link', '../', '/etc', 'sub/../..'):
       with self.assertRaisesRegex(RuntimeError, 'Недопустимый путь'): self.remote('list', share=self.ro_id, path=path)
 
