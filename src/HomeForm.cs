@@ -231,8 +231,8 @@ class HomeForm : Form
     try{
       // Two test modes, each taking a path: "--preview" saves one PNG per tab without starting the
       // backend, and "--smoke" writes the backend state JSON. Any other arguments run normally.
-      bool smoke=args.Length==2 && (args[0]=="--preview");
-      using (HomeForm f=new HomeForm(smoke)) if(smoke) f.Preview(args[1]); else if(args.Length==2 && args[0]=="--smoke") {f.Shown+=async delegate{await f.Smoke(args[1]);}; f.preview=true; Application.Run(f);} else Application.Run(f);
+      bool isPreview=args.Length==2 && (args[0]=="--preview");
+      using (HomeForm f=new HomeForm(isPreview)) if(isPreview) f.Preview(args[1]); else if(args.Length==2 && args[0]=="--smoke") {f.Shown+=async delegate{await f.Smoke(args[1]);}; f.preview=true; Application.Run(f);} else Application.Run(f);
     }catch(Exception e){MessageBox.Show(e.Message,"Maestro Home");}
   }
   public async Task Smoke(string path)
