@@ -242,8 +242,7 @@ class HomeForm : Form
     await StartBackend();
     if(endpoint==null)throw new Exception("Backend failed");
     var state=await Api("state",null);
-    object result=state;
-    File.WriteAllText(path,json.Serialize(result));
+    File.WriteAllText(path,json.Serialize(state));
     Close();
   }
   public void Preview(string path)
